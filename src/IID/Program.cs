@@ -145,9 +145,9 @@ namespace IID
                     {
                         foreach (var kv in dictRepls)
                         {
-                            // The link target is used as the pattern and each replacement key as
-                            // the candidate name.
-                            if (Wildcard.wildcmp(con.Value.TargetEntityNameOrClass, kv.Key))
+                            // A link target holding "*" is used as the pattern and each
+                            // replacement key as the candidate name.
+                            if (con.Value.TargetEntityNameOrClass.Contains("*") && Wildcard.wildcmp(con.Value.TargetEntityNameOrClass.ToLower(), kv.Key))
                             {
                                 replist0.Add(kv);
                             }
