@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using KeyValueFormatterExample;
 using System.ComponentModel;
 
@@ -328,8 +329,9 @@ namespace IID
                     iocon.Value.ParameterOverride = replace1;
                 }
 
-                // Link parameters that add outputs contain names inside longer text, so every
-                // replacement is applied as a substring edit, in dictionary order.
+                // Link parameters that add outputs contain names inside longer text, so each word
+                // between spaces and colons that is a name in the table, in any case, is replaced
+                // in one pass.
                 if (iocon.Value.TargetEntityInput.ToLower() == "addoutput" && iocon.Value.ParameterOverride != null)
                 {
                     if (iocon.Value.ParameterOverride.Contains("*"))
@@ -340,10 +342,7 @@ namespace IID
                         }
                     }
 
-                    foreach (var g in dictRepls)
-                    {
-                        iocon.Value.ParameterOverride = iocon.Value.ParameterOverride.Replace(g.Key, g.Value);
-                    }
+                    iocon.Value.ParameterOverride = Regex.Replace(iocon.Value.ParameterOverride, @"[^\s:]+", m => dictRepls.ContainsKey(m.Value.ToLower()) ? dictRepls[m.Value.ToLower()] : m.Value);
                 }
             }
         }

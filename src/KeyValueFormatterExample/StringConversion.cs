@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -62,7 +63,7 @@ namespace KeyValueFormatterExample
             }
             if (objectType == typeof(int))
             {
-                return Convert.ToInt32(data);
+                return Convert.ToInt32(data, CultureInfo.InvariantCulture);
             }
             if (objectType == typeof(string))
             {
@@ -70,7 +71,7 @@ namespace KeyValueFormatterExample
             }
             if (objectType == typeof(float))
             {
-                return Convert.ToSingle(data);
+                return Convert.ToSingle(data, CultureInfo.InvariantCulture);
             }
             if (objectType == typeof(bool))
             {
@@ -111,11 +112,16 @@ namespace KeyValueFormatterExample
         }
 
         /// <summary>
-        /// The indentation argument is not used here; bool writes as "1" or "0" to match the
-        /// reader, and everything else goes through its own ToString.
+        /// The indentation argument is not used here; null, which the reader makes of empty text,
+        /// writes as empty text, bool as "1" or "0" to match the reader, and everything else
+        /// through its own ToString, numbers in the invariant format.
         /// </summary>
         public static string GetStringFromObject(object obj, int indentation)
         {
+            if (obj == null)
+            {
+                return "";
+            }
             Type objectType = obj.GetType();
             if (objectType == typeof(bool))
             {
@@ -124,7 +130,7 @@ namespace KeyValueFormatterExample
                 else
                     return "1";
             }
-            return obj.ToString();
+            return Convert.ToString(obj, CultureInfo.InvariantCulture);
         }
 
         public static Type StringToType(string type)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace KeyValueFormatterExample
 {
@@ -51,7 +52,7 @@ namespace KeyValueFormatterExample
 
             public override string ToString()
             {
-                return x.ToString() + " " + y.ToString() + " " + z.ToString();
+                return x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture);
             }
 
             public static VectorClass FromString(string text)
@@ -66,9 +67,9 @@ namespace KeyValueFormatterExample
                 {
                     throw new ApplicationException("Was expecting a vector, but received a bracketed vector. Check the format definition.");
                 }
-                vector.x = Convert.ToSingle(parts[0]);
-                vector.y = Convert.ToSingle(parts[1]);
-                vector.z = Convert.ToSingle(parts[2]);
+                vector.x = Convert.ToSingle(parts[0], CultureInfo.InvariantCulture);
+                vector.y = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
+                vector.z = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
                 return vector;
             }
         }
@@ -81,7 +82,7 @@ namespace KeyValueFormatterExample
 
             public override string ToString()
             {
-                return "[" + x.ToString() + " " + y.ToString() + " " + z.ToString() + "]";
+                return "[" + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture) + "]";
             }
 
             public static BracketedVectorClass FromString(string text)
@@ -91,9 +92,9 @@ namespace KeyValueFormatterExample
                 text = text.Trim(new char[] { '[', ']' });
                 string[] parts = text.Split(new char[] { ' ' });
                 var vector = new BracketedVectorClass();
-                vector.x = Convert.ToSingle(parts[0]);
-                vector.y = Convert.ToSingle(parts[1]);
-                vector.z = Convert.ToSingle(parts[2]);
+                vector.x = Convert.ToSingle(parts[0], CultureInfo.InvariantCulture);
+                vector.y = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
+                vector.z = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
                 return vector;
             }
         }
@@ -202,7 +203,7 @@ namespace KeyValueFormatterExample
                     {
                         // Written as "[x y z d] s", for example "[1 0 0 0] 0.25", which FromString
                         // reads back by turning brackets into spaces.
-                        return "[" + x + " " + y + " " + z + " " + d + "] " + s;
+                        return "[" + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture) + " " + d.ToString(CultureInfo.InvariantCulture) + "] " + s.ToString(CultureInfo.InvariantCulture);
                     }
 
                     public static UVAxisClass FromString(string text)
@@ -213,11 +214,11 @@ namespace KeyValueFormatterExample
                         text = text.Replace(']', ' ');
                         string[] parts = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         var axis = new UVAxisClass();
-                        axis.x = Convert.ToSingle(parts[0]);
-                        axis.y = Convert.ToSingle(parts[1]);
-                        axis.z = Convert.ToSingle(parts[2]);
-                        axis.d = Convert.ToSingle(parts[3]);
-                        axis.s = Convert.ToSingle(parts[4]);
+                        axis.x = Convert.ToSingle(parts[0], CultureInfo.InvariantCulture);
+                        axis.y = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
+                        axis.z = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
+                        axis.d = Convert.ToSingle(parts[3], CultureInfo.InvariantCulture);
+                        axis.s = Convert.ToSingle(parts[4], CultureInfo.InvariantCulture);
                         return axis;
                     }
                 }
@@ -373,7 +374,10 @@ namespace KeyValueFormatterExample
 
             public bool HasKeyValue(string name)
             {
-                // Unlike the other accessors this does not guard against a null key value list.
+                if (KeyValues == null)
+                {
+                    return false;
+                }
                 foreach (var kv in KeyValues)
                 {
                     if (kv.Key.ToLower() == name.ToLower())
@@ -410,7 +414,7 @@ namespace KeyValueFormatterExample
 
                 public override string ToString()
                 {
-                    return TargetEntityNameOrClass + "," + TargetEntityInput + "," + ParameterOverride + "," + TriggerDelay + "," + NumberOfTimesToFire;
+                    return TargetEntityNameOrClass + "," + TargetEntityInput + "," + ParameterOverride + "," + TriggerDelay.ToString(CultureInfo.InvariantCulture) + "," + NumberOfTimesToFire.ToString(CultureInfo.InvariantCulture);
                 }
 
                 /// <summary>
@@ -428,10 +432,10 @@ namespace KeyValueFormatterExample
                     connection.TargetEntityNameOrClass = parts[0];
                     connection.TargetEntityInput = parts[1];
                     connection.ParameterOverride = parts[2];
-                    connection.TriggerDelay = Convert.ToSingle(parts[3]);
+                    connection.TriggerDelay = Convert.ToSingle(parts[3], CultureInfo.InvariantCulture);
                     if (parts.Length == 5)
                     {
-                        connection.NumberOfTimesToFire = Convert.ToInt32(parts[4]);
+                        connection.NumberOfTimesToFire = Convert.ToInt32(parts[4], CultureInfo.InvariantCulture);
                     }
                     return connection;
                 }
@@ -480,7 +484,7 @@ namespace KeyValueFormatterExample
 
                 public override string ToString()
                 {
-                    return "(" + x.ToString() + " " + y.ToString() + " " + z.ToString() + ")";
+                    return "(" + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture) + ")";
                 }
 
                 public static ParethesizedVectorClass FromString(string text)
@@ -488,9 +492,9 @@ namespace KeyValueFormatterExample
                     text = text.Trim(new char[] { '(', ')' });
                     string[] parts = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     var vector = new ParethesizedVectorClass();
-                    vector.x = Convert.ToSingle(parts[0]);
-                    vector.y = Convert.ToSingle(parts[1]);
-                    vector.z = Convert.ToSingle(parts[2]);
+                    vector.x = Convert.ToSingle(parts[0], CultureInfo.InvariantCulture);
+                    vector.y = Convert.ToSingle(parts[1], CultureInfo.InvariantCulture);
+                    vector.z = Convert.ToSingle(parts[2], CultureInfo.InvariantCulture);
                     return vector;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using KeyValueFormatterExample;
@@ -32,6 +33,21 @@ namespace IID.Tests
         [Fact]
         public void ReadsEveryBlockAndWritesTheSameTextAgain()
         {
+            // Map numbers use a dot whatever the machine's culture.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ReadsAndWritesTestMap();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        private void ReadsAndWritesTestMap()
+        {
             var map = Read(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "test.vmf")));
 
             Assert.Equal(400, map.VersionInfo.EditorVersion);
@@ -62,7 +78,12 @@ namespace IID.Tests
 
             var written = Write(map);
             Assert.DoesNotContain("cordons", written);
+            Assert.Contains("\"uaxis\" \"[1 0 0 0] 0.25\"", written);
+            Assert.Contains("\"OnTrigger\" \"lamp*,TurnOn,,0.5,-1\"", written);
             Assert.Equal(written, Write(Read(written)));
+
+            // A pair read from empty text holds null and is written back empty.
+            Assert.Contains("\"OnTrigger\" \"\"", Write(Read("entity\n{\nconnections\n{\n\"OnTrigger\" \"\"\n}\n}\n")));
         }
 
         [Fact]

@@ -118,7 +118,8 @@ namespace IID.Tests
             var relayLinks = Entity(result, 10).Connections;
             Assert.Equal("1", relayLinks[0].Value.TargetEntityNameOrClass);
             Assert.Equal("0", relayLinks[2].Value.TargetEntityNameOrClass);
-            Assert.Equal("OnUser1 1:Close::0:-1", relayLinks[2].Value.ParameterOverride);
+            // Whole names alone are replaced in AddOutput parameters, whatever their case.
+            Assert.Equal("OnUser1 1:SetParent:door1_frame:0:-1", relayLinks[2].Value.ParameterOverride);
             var triggerLinks = Entity(result, 30).Connections;
             Assert.Equal("1", triggerLinks[0].Value.TargetEntityNameOrClass);
             Assert.Equal("9", triggerLinks[1].Value.TargetEntityNameOrClass);
