@@ -136,7 +136,7 @@ namespace IID
         /// <param name="entList"></param>
         static void ProcessIOWildCards(ref Dictionary<string, string> dictRepls, List<ValveMap.EntityInstance> entList)
         {
-            var replist0 = new List<KeyValuePair<string, string>>();
+            var removelist = new List<KeyValuePair<string, string>>();
 
             foreach (var entity in entList)
             {
@@ -150,7 +150,7 @@ namespace IID
                             // replacement key as the candidate name.
                             if (con.Value.TargetEntityNameOrClass.Contains("*") && Wildcard.wildcmp(con.Value.TargetEntityNameOrClass.ToLower(), kv.Key))
                             {
-                                replist0.Add(kv);
+                                removelist.Add(kv);
                             }
                         }
                     }
@@ -159,9 +159,9 @@ namespace IID
 
             // Removal waits until enumeration ends, because changing a dictionary while iterating
             // it throws.
-            for (int i = 0; i < replist0.Count; i++)
+            for (int i = 0; i < removelist.Count; i++)
             {
-                dictRepls.Remove(replist0[i].Key);
+                dictRepls.Remove(removelist[i].Key);
             }
         }
 
@@ -244,9 +244,9 @@ namespace IID
                 kv.Value.Replace("\"", "?");
             }
 
-            foreach (var he in removelist)
+            foreach (var key in removelist)
             {
-                dictRepls.Remove(he);
+                dictRepls.Remove(key);
             }
         }
 
