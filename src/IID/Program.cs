@@ -223,8 +223,7 @@ namespace IID
                 {
                     // The lower-cased pattern is stored, while keys are compared lower-cased as
                     // well.
-                    var temp = kv.Key.ToLower().Replace("?", "\"");
-                    wildkeys.Add(temp);
+                    wildkeys.Add(kv.Key.ToLower().Replace("?", "\""));
                 }
             }
 
@@ -317,7 +316,7 @@ namespace IID
         {
             foreach (var iocon in io)
             {
-                string replace, replace1;
+                string replace;
                 if (dictRepls.ContainsKey(iocon.Value.TargetEntityNameOrClass.ToLower()))
                 {
                     dictRepls.TryGetValue(iocon.Value.TargetEntityNameOrClass.ToLower(), out replace);
@@ -325,8 +324,8 @@ namespace IID
                 }
                 if (dictRepls.ContainsKey(iocon.Value.ParameterOverride.ToLower()))
                 {
-                    dictRepls.TryGetValue(iocon.Value.ParameterOverride.ToLower(), out replace1);
-                    iocon.Value.ParameterOverride = replace1;
+                    dictRepls.TryGetValue(iocon.Value.ParameterOverride.ToLower(), out replace);
+                    iocon.Value.ParameterOverride = replace;
                 }
 
                 // Link parameters that add outputs contain names inside longer text, so each word
